@@ -119,6 +119,43 @@ public sealed class DraftVersionItem : ObservableObject
     }
 }
 
+/// <summary>
+/// One line of a draft version. Outcome stays null until the line is matched against the material,
+/// so the row is then neither matched nor unmatched and has no segments.
+/// </summary>
+public sealed class DraftLineRow(int index, DraftLine line) : ObservableObject
+{
+    private int _index = index;
+    private bool _canSwapHook;
+    private ScriptLineOutcome? _outcome;
+    public string Section => line.Section;
+    public string Text => line.Text;
+    public int Index
+    {
+        get => _index;
+        set => SetProperty(ref _index, value);
+    }
+    public bool CanSwapHook
+    {
+        get => _canSwapHook;
+        set => SetProperty(ref _canSwapHook, value);
+    }
+    public ScriptLineOutcome? Outcome
+    {
+        get => _outcome;
+        set
+        {
+            if (!SetProperty(ref _outcome, value)) return;
+            OnPropertyChanged(nameof(IsMatched));
+            OnPropertyChanged(nameof(IsUnmatched));
+            OnPropertyChanged(nameof(Segments));
+        }
+    }
+    public bool IsMatched => Outcome?.Status is ScriptLineStatus.Whole or ScriptLineStatus.Stitched;
+    public bool IsUnmatched => Outcome?.Status is ScriptLineStatus.Unmatched;
+    public IReadOnlyList<ScriptSegment> Segments => Outcome?.Segments ?? [];
+}
+
 public sealed class FindResultRow(SearchHit hit, string why, bool isCurrentVideo, bool isBest = false)
 {
     public bool IsBest { get; } = isBest;

@@ -41,6 +41,7 @@ public sealed class SettingsStore
                 LicenseExportQuota = stored.LicenseExportQuota,
                 FfmpegPath = stored.FfmpegPath ?? "",
                 ExtractDirectory = stored.ExtractDirectory ?? "",
+                ExportDirectory = stored.ExportDirectory ?? "",
                 DraftTargetSeconds = stored.DraftTargetSeconds,
                 AutoCheckUpdate = stored.AutoCheckUpdate,
                 UpdateFeedUrl = stored.UpdateFeedUrl ?? ""
@@ -62,6 +63,7 @@ public sealed class SettingsStore
             ProxyBaseUrl = RuntimeConfig.ResolveProxyBaseUrl(settings.ProxyBaseUrl),
             FfmpegPath = RuntimeConfig.ResolveFfmpegPath(settings.FfmpegPath),
             ExtractDirectory = settings.ExtractDirectory.Trim(),
+            ExportDirectory = settings.ExportDirectory.Trim(),
             DraftTargetSeconds = settings.DraftTargetSeconds,
             AutoCheckUpdate = settings.AutoCheckUpdate,
             UpdateFeedUrl = settings.UpdateFeedUrl.Trim(),
@@ -120,6 +122,7 @@ public sealed class SettingsStore
         public string? BaseUrl { get; set; }
         public string FfmpegPath { get; set; } = "";
         public string ExtractDirectory { get; set; } = "";
+        public string ExportDirectory { get; set; } = "";
         public int DraftTargetSeconds { get; set; }
         public bool AutoCheckUpdate { get; set; } = true;
         public string UpdateFeedUrl { get; set; } = "";

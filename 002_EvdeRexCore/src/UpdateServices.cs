@@ -6,6 +6,26 @@ using System.Text.Json.Nodes;
 
 namespace EvdeRex.Core;
 
+public sealed record UpdateInfo(
+    string Version,
+    string Url,
+    string Sha256,
+    string Notes,
+    IReadOnlyList<UpdateDelta> Deltas,
+    string? MinVersion);
+
+/// <summary>
+/// A delta cut from version From; Size 0 means unknown, and the optional base manifest hash must
+/// match the installed files.
+/// </summary>
+public sealed record UpdateDelta(
+    string From,
+    string Url,
+    string Sha256,
+    long Size,
+    string? BaseManifestSha256,
+    string? MinVersion);
+
 /// <summary>
 /// Delta is the delta descriptor when one is chosen; Sha256 is the checksum for Url.
 /// </summary>
