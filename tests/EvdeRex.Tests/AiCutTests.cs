@@ -23,8 +23,14 @@ public class AiCutTests
         var rows = CutCore.ApplyAiOrderSegments(Cues, order, new Dictionary<int, string> { [1] = "场白" });
         Assert.Equal([(3, true, false), (4, true, false), (1, true, true), (2, false, false)],
             rows.Select(r => (r.Segment.CueId, r.IsKept, r.Segment.IsPartial)));
-        // 3 and 4 join across a short pause; a pad next to another cue is bounded by half the gap to it.
-        Assert.Equal([(4.85, 9.15), (0.517, 2.05)], CutCore.BuildExportFromRows(Cues, rows).Select(s => (s.Start, s.End)));
+        // 3 and 4 join across a short pause; a pad next to another cue is bounded by half the gap to it,
+        // and a trimmed edge gets none.
+        Assert.Equal([(4.85, 9.15), (0.667, 2.05)], CutCore.BuildExportFromRows(Cues, rows).Select(s => (s.Start, s.End)));
+        // A short pause that holds a dropped cue or trimmed-away words keeps the lines apart.
+        SubtitleCue[] close = [new(1, 0.0, 2.0, "开场白"), new(2, 2.05, 2.2, "嗯"), new(3, 2.25, 2.85, "正式内容")];
+        Assert.Equal([(0, 2.025), (2.225, 3.0)], CutCore.MergeSegments(close, [1, 3]).Select(s => (s.Start, s.End)));
+        var trimmed = CutCore.ApplyAiOrderSegments(close, [2, 3], new Dictionary<int, string> { [3] = "式内容" });
+        Assert.Equal([(2.025, 2.225), (2.4, 3.0)], CutCore.BuildExportFromRows(close, trimmed).Select(s => (s.Start, s.End)));
 
         var clips = CutCore.ApplyAiOrder(Cues, [4, 2]);
         Assert.Equal([4, 2, 1, 3], clips.Select(c => c.Cue.Id));

@@ -43,7 +43,7 @@ public class ScriptMatchTests
             result.Lines.Select(l => (l.Status, l.Pieces)));
         var cuts = CutCore.BuildExportSegments(cues, result.Segments);
         Assert.Equal(
-            [(0.35, 2.65), (6.517, 8.15), (2.85, 4.15), (12.1, 13.15)],
+            [(0.35, 2.65), (6.667, 8.15), (2.85, 4.0), (12.25, 13.15)],
             cuts.Select(c => (Math.Round(c.Start, 3), Math.Round(c.End, 3))));
         Assert.Equal(result.Segments, CutCore.ApplyAiOrderSegments(cues, result.Order, result.Trim).Where(r => r.IsKept).Select(r => r.Segment));
     }
