@@ -167,9 +167,6 @@ public static class MaterialSearch
             else { ranges.Add((runStart, previous)); runStart = previous = index; }
         }
         ranges.Add((runStart, previous));
-        // A single run uses the full padding on both sides, without limiting it by the neighbour
-        // gaps.
-        if (ranges.Count == 1) return [BuildCueSelectionSegment(Enumerable.Range(ranges[0].Start, ranges[0].End - ranges[0].Start + 1).Select(i => transcript[i]).ToList(), padding, videoDuration, label)];
         var duration = videoDuration is { } value && double.IsFinite(value) && value > 0 ? value : (double?)null;
         var segments = new List<CutSegment>();
         foreach (var range in ranges)
@@ -186,7 +183,8 @@ public static class MaterialSearch
             // the call throw.
             if (end <= start) continue;
             var text = string.Join(" ", Enumerable.Range(range.Start, range.End - range.Start + 1).Select(i => transcript[i].Text));
-            segments.Add(new CutSegment(start, end, CleanLabel(text)));
+            // A single run takes the caller's label when one is given.
+            segments.Add(new CutSegment(start, end, CleanLabel(ranges.Count == 1 && !string.IsNullOrWhiteSpace(label) ? label : text)));
         }
         if (segments.Count == 0) throw new ArgumentException("截取时间无效，请重新勾选字幕。");
         // A very small gap at the margin limit can make adjacent chunks overlap; merge overlaps/touches so the batch has no repeats.

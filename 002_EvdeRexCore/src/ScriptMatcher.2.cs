@@ -55,7 +55,7 @@ public static class ScriptMatcher
     {
         // A period splits only when not between digits, so decimals such as 3.5 stay in one
         // sentence.
-        return Regex.Split(script ?? "", @"[。！？!?；;\r\n]+|(?<!\d)\.(?!\d)")
+        return Regex.Split(script ?? "", @"[。！？!?；;\r\n]+|(?<!\d)\.|\.(?!\d)")
             .Select(s => s.Trim())
             .Where(s => Normalize(s).Length > 0)
             .ToArray();

@@ -183,12 +183,15 @@ public sealed class UpdateClient
         CancellationToken ct = default)
     {
         var feed = GetFeedUri(settings);
+        // CheckTimeout bounds the whole check, headers and body alike.
+        using var checkCancel = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        checkCancel.CancelAfter(CheckTimeout);
         using var response = await _http
-            .GetAsync(feed, HttpCompletionOption.ResponseHeadersRead, ct)
+            .GetAsync(feed, HttpCompletionOption.ResponseHeadersRead, checkCancel.Token)
             .ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         var json = await response.Content
-            .ReadAsStringAsync(ct).ConfigureAwait(false);
+            .ReadAsStringAsync(checkCancel.Token).ConfigureAwait(false);
         var info = ParseFeed(json);
         // A blank or not-newer version means there is no update, signalled by null.
         if (string.IsNullOrWhiteSpace(info.Version) ||
