@@ -240,15 +240,15 @@ public static class CutCore
         if(padding<0 || !double.IsFinite(padding))throw new ArgumentException("时间留白不能小于零。");
         Dictionary<int,SubtitleCue> map=cues.ToDictionary(c=>c.Id);
         List<List<ScriptSegment>> groups=[];
-        foreach(ScriptSegment cue in segments)
+        foreach(ScriptSegment segment in segments)
         {
-            if(!map.ContainsKey(cue.CueId))throw new ArgumentException("找不到字幕编号："+cue.CueId);
+            if(!map.ContainsKey(segment.CueId))throw new ArgumentException("找不到字幕编号："+segment.CueId);
             if(groups.Count>0)
             {
                 List<ScriptSegment> previous=groups[^1];ScriptSegment last=previous[^1];
-                if(Continues(last,cue,map)){groups[^1].Add(cue);continue;}
+                if(Continues(last,segment,map)){groups[^1].Add(segment);continue;}
             }
-            groups.Add([cue]);
+            groups.Add([segment]);
         }
         List<CutSegment> result=new(groups.Count);
         foreach(var group in groups)

@@ -133,12 +133,12 @@ public sealed class FfmpegExporter
                 // "-encoders" listing.
                 if (!Regex.IsMatch(listed, @"\b" + encoder + @"\b")) continue;
                 anyHardwareListed = true;
-                bool avHw = encoder is "h264_videotoolbox";
-                Report(lastPercent, avHw ? "正在检测本机视频编码器…" : $"正在检测硬件编码器：{encoder}…");
+                bool isVideoToolbox = encoder is "h264_videotoolbox";
+                Report(lastPercent, isVideoToolbox ? "正在检测本机视频编码器…" : $"正在检测硬件编码器：{encoder}…");
                 // Being listed only means the encoder was built in; a short test encode shows
                 // whether this machine's hardware actually accepts it.
                 if (!await ProbeHardwareAsync(ffmpeg, encoder, effectiveQuality, cancellationToken)) continue;
-                Report(lastPercent, avHw ? "正在剪辑，使用本机视频编码器…" : $"正在剪辑，使用 {encoder} 硬件编码…");
+                Report(lastPercent, isVideoToolbox ? "正在剪辑，使用本机视频编码器…" : $"正在剪辑，使用 {encoder} 硬件编码…");
                 // A half-written file from an earlier encoder attempt is removed before the next
                 // try.
                 if (File.Exists(staged)) File.Delete(staged);

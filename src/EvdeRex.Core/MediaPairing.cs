@@ -60,7 +60,7 @@ public static class MediaPairing
 
         // Already-imported paths are normalized the same way so that membership tests match the
         // normalized video paths.
-        var duplicate = new HashSet<string>(
+        var alreadyImported = new HashSet<string>(
             (alreadyImportedVideos ?? Array.Empty<string>()).Where(p => !string.IsNullOrWhiteSpace(p)).Select(Normalize),
             cmp);
         var pairs = new List<MediaPair>();
@@ -137,7 +137,7 @@ public static class MediaPairing
             {
                 // A video already in the list is reported as a duplicate even when it has a match,
                 // and the subtitle it matched stays marked as used.
-                if (duplicate.Contains(video)) { duplicates.Add(video); continue; }
+                if (alreadyImported.Contains(video)) { duplicates.Add(video); continue; }
                 if (match.TryGetValue(video, out var paired)) pairs.Add(new MediaPair(video, paired.Key, paired.Exact));
                 else unmatched.Add(video);
             }

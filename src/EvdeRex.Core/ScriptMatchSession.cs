@@ -34,11 +34,11 @@ public sealed class ScriptMatchSession
     public ScriptLineOutcome Add(string sentence, CancellationToken cancellationToken = default)
     {
         var ranges = ScriptMatcher.MatchRanges(_corpus, _used, sentence, cancellationToken) ?? [];
-        var overlaps = new List<(SubtitleCue Cue, string? Script)>();
+        var overlaps = new List<(SubtitleCue Cue, string? Excerpt)>();
         foreach (var (start, end) in ranges)
         {
             Array.Fill(_used, true, start, end - start);
-            overlaps.AddRange(ScriptMatcher.Overlaps(_corpus, start, end));
+            overlaps.AddRange(ScriptMatcher.OverlappedCues(_corpus, start, end));
         }
 
         var status = ranges.Count switch
@@ -51,8 +51,8 @@ public sealed class ScriptMatchSession
             sentence,
             status,
             ranges.Count,
-            overlaps.Select(o => (o.Cue.Id, o.Script)).ToArray(),
-            overlaps.Select(o => o.Script == null ? CutCore.ToSegment(o.Cue) : CutCore.TrimSegment(o.Cue, o.Script)).ToArray());
+            overlaps.Select(o => (o.Cue.Id, o.Excerpt)).ToArray(),
+            overlaps.Select(o => o.Excerpt == null ? CutCore.ToSegment(o.Cue) : CutCore.TrimSegment(o.Cue, o.Excerpt)).ToArray());
         _lines.Add(outcome);
         return outcome;
     }

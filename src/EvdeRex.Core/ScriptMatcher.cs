@@ -68,9 +68,9 @@ public static class ScriptMatcher
     {
         var sentences = SplitSentences(script);
         var session = new ScriptMatchSession(cues);
-        var keep = new List<int>();
+        var order = new List<int>();
         var kept = new HashSet<int>();
-        var scriptHit = new Dictionary<int, string>();
+        var trim = new Dictionary<int, string>();
         var unmatched = new List<string>();
         foreach (var sentence in sentences)
         {
@@ -81,17 +81,17 @@ public static class ScriptMatcher
                 continue;
             }
 
-            foreach (var (cueIndex, scriptSlice) in outcome.CueKeeps)
+            foreach (var (cueId, excerpt) in outcome.CueKeeps)
             {
                 // A cue claimed by an earlier sentence is not added again and keeps its first
                 // excerpt.
-                if (!kept.Add(cueIndex)) continue;
-                keep.Add(cueIndex);
-                if (scriptSlice != null) scriptHit[cueIndex] = scriptSlice;
+                if (!kept.Add(cueId)) continue;
+                order.Add(cueId);
+                if (excerpt != null) trim[cueId] = excerpt;
             }
         }
 
-        return new ScriptMatchResult(keep, unmatched, sentences.Count, scriptHit)
+        return new ScriptMatchResult(order, unmatched, sentences.Count, trim)
         {
             Segments = session.Segments,
             Lines = session.Lines.Select(l => new ScriptLineMatch(l.Text, l.Status, l.Pieces)).ToArray()
@@ -308,7 +308,7 @@ public static class ScriptMatcher
         if (begin < 0) return "";
         return text[begin..stop].Trim();
     }
-    internal static IEnumerable<(SubtitleCue Cue, string? Script)> Overlaps(Corpus corpus, int start, int end)
+    internal static IEnumerable<(SubtitleCue Cue, string? Excerpt)> OverlappedCues(Corpus corpus, int start, int end)
     {
         foreach (var span in corpus.Spans)
         {
@@ -382,12 +382,12 @@ public static class ScriptMatcher
                 continue;
             }
 
-            var lengthDelta = candidate.End - candidate.Start;
-            var chosenDelta = chosen.End - chosen.Start;
-            var nearer = Math.Abs(lengthDelta - target.Length) < Math.Abs(chosenDelta - target.Length);
-            var tieNearer = Math.Abs(lengthDelta - target.Length) == Math.Abs(chosenDelta - target.Length);
+            var candidateLength = candidate.End - candidate.Start;
+            var chosenLength = chosen.End - chosen.Start;
+            var nearer = Math.Abs(candidateLength - target.Length) < Math.Abs(chosenLength - target.Length);
+            var tieNearer = Math.Abs(candidateLength - target.Length) == Math.Abs(chosenLength - target.Length);
             if (candidate.Score > chosen.Score + 1e-9 ||
-                Math.Abs(candidate.Score - chosen.Score) < 1e-9 && (nearer || (tieNearer && lengthDelta > chosenDelta)))
+                Math.Abs(candidate.Score - chosen.Score) < 1e-9 && (nearer || (tieNearer && candidateLength > chosenLength)))
             {
                 chosen = candidate;
                 previousEnd = candidate.End;
