@@ -245,7 +245,7 @@ public static class CutCore
             if(!map.ContainsKey(segment.CueId))throw new ArgumentException("找不到字幕编号："+segment.CueId);
             if(groups.Count>0)
             {
-                List<ScriptSegment> previous=groups[^1];ScriptSegment last=previous[^1];
+                ScriptSegment last=groups[^1][^1];
                 if(Continues(last,segment,map)){groups[^1].Add(segment);continue;}
             }
             groups.Add([segment]);

@@ -96,7 +96,7 @@ public sealed class FfmpegExporter
         CutSegment[] cuts = segments.Select(s => s with { End = Math.Min(s.End, media.Duration) }).ToArray();
         if (cuts.Any(s => s.Start >= media.Duration || s.End <= s.Start)) throw new InvalidOperationException("字幕时间超出了视频时长，请确认字幕与视频完全对应。");
         double total = cuts.Sum(s => s.Duration);
-        string output = string.IsNullOrWhiteSpace(preferredOutputPath) ? DefaultOutputPath(inputPath) : Path.GetFullPath(preferredOutputPath!);
+        string output = string.IsNullOrWhiteSpace(preferredOutputPath) ? DefaultOutputPath(inputPath) : Path.GetFullPath(preferredOutputPath);
         // The scratch folder sits beside the output, so the final File.Move stays on one volume
         // and the output name appears only once a result has passed validation.
         string working = Path.Combine(Path.GetDirectoryName(output)!, ".evderex_" + Guid.NewGuid().ToString("N"));
@@ -142,7 +142,7 @@ public sealed class FfmpegExporter
                 // A half-written file from an earlier encoder attempt is removed before the next
                 // try.
                 if (File.Exists(staged)) File.Delete(staged);
-                ProcessResult file = await _runner.RunAsync(ffmpeg, new List<string>
+                ProcessResult encode = await _runner.RunAsync(ffmpeg, new List<string>
                 {
                     "-hide_banner", "-nostdin", "-y", "-i", inputPath, "-filter_complex_script", scriptPath,
                     "-map", "[outv]"
@@ -156,7 +156,7 @@ public sealed class FfmpegExporter
                         if (seconds is double value && total > 0 && double.IsFinite(value))
                             Report(5 + 93 * Math.Clamp(value / total, 0, 1), "正在编码成片…");
                     }, cancellationToken);
-                bool encoded = file.ExitCode == 0;
+                bool encoded = encode.ExitCode == 0;
                 // Re-encoded output must match the expected length to within 0.5 s or 3%,
                 // whichever is larger: 2 s for a 60 s total.
                 if (encoded) encoded = await IsValidOutputAsync(ffmpeg, staged, total, true, cancellationToken);
@@ -242,9 +242,8 @@ public sealed class FfmpegExporter
         string manifest = Path.Combine(working, "concat.txt");
         await File.WriteAllTextAsync(manifest, list.ToString(), new UTF8Encoding(false), ct);
         report(80, "正在无损拼接…");
-        const string faststart = "-movflags";
         // "-safe 0" lets the manifest name files without the concat demuxer's path restrictions.
-        var joined = await _runner.RunAsync(ffmpeg, new[] { "-hide_banner", "-nostdin", "-y", "-f", "concat", "-safe", "0", "-i", manifest, "-map", "0:v:0", "-map", "0:a:0?", "-c", "copy", faststart, "+faststart", output }, cancellationToken: ct);
+        var joined = await _runner.RunAsync(ffmpeg, new[] { "-hide_banner", "-nostdin", "-y", "-f", "concat", "-safe", "0", "-i", manifest, "-map", "0:v:0", "-map", "0:a:0?", "-c", "copy", "-movflags", "+faststart", output }, cancellationToken: ct);
         return joined.ExitCode == 0;
     }
 
@@ -285,10 +284,10 @@ public sealed class FfmpegExporter
         string[] rate = { "-c:v", encoder, "-b:v", fast ? "4M" : "12M", "-maxrate", fast ? "6M" : "18M", "-bufsize", fast ? "8M" : "24M", "-pix_fmt", "yuv420p" };
         return encoder switch
         {
-            "h264_nvenc" => new[] { rate[0], rate[1], rate[2], rate[3], rate[4], rate[5], rate[6], rate[7], rate[8], rate[9], "-preset", fast ? "p1" : "p6", "-rc", "vbr", "-cq", fast ? "27" : "19" },
-            "h264_qsv" => new[] { rate[0], rate[1], rate[2], rate[3], rate[4], rate[5], rate[6], rate[7], rate[8], rate[9], "-preset", fast ? "veryfast" : "slow", "-global_quality", fast ? "27" : "19" },
-            "h264_amf" => new[] { rate[0], rate[1], rate[2], rate[3], rate[4], rate[5], rate[6], rate[7], rate[8], rate[9], "-quality", fast ? "speed" : "quality" },
-            "h264_mf" => new[] { rate[0], rate[1], rate[2], rate[3], rate[4], rate[5], rate[6], rate[7], rate[8], rate[9], "-hw_encoding", "1" },
+            "h264_nvenc" => [.. rate, "-preset", fast ? "p1" : "p6", "-rc", "vbr", "-cq", fast ? "27" : "19"],
+            "h264_qsv" => [.. rate, "-preset", fast ? "veryfast" : "slow", "-global_quality", fast ? "27" : "19"],
+            "h264_amf" => [.. rate, "-quality", fast ? "speed" : "quality"],
+            "h264_mf" => [.. rate, "-hw_encoding", "1"],
             "h264_videotoolbox" => new[] { "-c:v", "h264_videotoolbox", "-b:v", fast ? "4M" : "12M", "-pix_fmt", "yuv420p", "-allow_sw", "1" },
             _ => throw new ArgumentException("不支持的硬件编码器。")
         };

@@ -147,7 +147,7 @@ public sealed class UpdateClient
             // of the pure selector.
             return null!;
         }
-        var best = (UpdateDelta?)null;
+        UpdateDelta? best = null;
         // Below the feed-level minimum version every delta is ignored, so only the full installer
         // can be picked.
         if (MeetsFloor(info.MinVersion, current))
@@ -493,7 +493,7 @@ public sealed class UpdateClient
             {
                 return false;
             }
-            if (!DeltaUpdate.ManifestMatches(installDirectory, delta.BaseManifestSha256!))
+            if (!DeltaUpdate.ManifestMatches(installDirectory, delta.BaseManifestSha256))
             {
                 return false;
             }
