@@ -282,8 +282,8 @@ public static class CutCore
         // A negative gap means the next segment starts before the previous one ends, which the
         // lower bound keeps from merging except for tiny float error.
         double gap=next.Start-previous.End;
-        // Only short pauses that hold no source subtitle, such as trimmed-away words or a dropped
-        // cue, and untrimmed consecutive lines are joined.
+        // Pieces that touch join; across any other short pause they join only while no source
+        // subtitle, such as a dropped cue or trimmed-away words, lies in it.
         if(gap>=-.000001 && gap<MergeGapSeconds
             && (gap<=.000001 || !map.Values.Any(c=>c.Start<next.Start-.000001 && c.End>previous.End+.000001)))return true;
         // Lines that follow each other in the source also join across a long pause, but only while
